@@ -20,7 +20,9 @@ public class PluginTests
     {
         foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
             new ZNetScene().Destroy(t.gameObject);
-        Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
+        Paths.ConfigPath = Path.Combine(System.AppContext.BaseDirectory, "BepInEx", "config");
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.Delete(ConfigFile);
         ZNetScene.instance = new ZNetScene();
         InventoryGui.instance = new InventoryGui();
         ZDOMan.m_sessionID = Session;
