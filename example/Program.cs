@@ -60,8 +60,9 @@ for (int frame = 1; frame <= 100; frame++)
     string time = $"[{frame * 0.1f:0.0} s]";
     foreach (var message in player.m_shown.Skip(shown))
         Console.WriteLine($"{time} message ({message.type}): {message.text}");
-    if (Hold() != before)
-        Console.WriteLine($"{time} hold: {before = Hold()}");
+    string now = Hold();
+    if (now != before)
+        Console.WriteLine($"{time} hold: {before = now}");
     foreach (var rpc in holdView.m_sent.Skip(sent))
         Console.WriteLine($"{time} RPC {rpc.method} to {(rpc.target == ZNetView.Everybody ? "everybody" : rpc.target)}, hold owner {holdView.GetZDO().GetOwner()}");
     if (holdView.m_sent.Count > sent)
