@@ -212,8 +212,8 @@ namespace Trawlheim
                     if (rootNetView == null || !rootNetView.IsValid())
                         continue;
 
-                    // Skip objects this client already owns and is processing
-                    if (rootNetView.GetZDO().GetOwner() == localSessionID && rootNetView.GetZDO().GetBool("VacuumedProcessing", false))
+                    // Skip objects any client is already processing
+                    if (rootNetView.GetZDO().GetBool("VacuumedProcessing", false))
                         continue;
 
                     bool isValidFish = false;

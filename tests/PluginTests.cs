@@ -110,6 +110,14 @@ public class PluginTests
         Assert.Equal(2, Held);
         Assert.False(InWorld(fish));
         Assert.Equal(Session, fishZdo.GetOwner());
+
+        // Another client has taken this one and is pulling it into its own hold.
+        GameObject taken = Drop();
+        taken.GetComponent<ZNetView>().GetZDO().SetOwner(8002);
+        taken.GetComponent<ZNetView>().GetZDO().Set("VacuumedProcessing", true);
+        Engine.Frame(2);
+        Assert.Equal(2, Held);
+        Assert.True(InWorld(taken));
     }
 
     [Fact]
