@@ -17,12 +17,10 @@ namespace Trawlheim
         public const string ModName = "Trawlheim";
         public const string ModVersion = "1.0.0";
 
-#pragma warning disable CS0414
         private static BepInEx.Configuration.ConfigEntry<bool> modEnabled;
         private static BepInEx.Configuration.ConfigEntry<float> vacuumRadius;
         private static BepInEx.Configuration.ConfigEntry<float> updateInterval;
         private static BepInEx.Configuration.ConfigEntry<bool> enableVisualEffects;
-#pragma warning restore CS0414
 
         private float timer = 0f;
 
