@@ -295,7 +295,7 @@ namespace Trawlheim
                         // Show a catch message to the local player
                         if (enableVisualEffects.Value)
                         {
-                            TriggerNativePlayerEffects();
+                            ShowCatchMessage();
                         }
 
                         // Safely erase the original fish in the water
@@ -314,7 +314,7 @@ namespace Trawlheim
         }
 
         // Show a random catch message on the player's HUD
-        private static void TriggerNativePlayerEffects()
+        private static void ShowCatchMessage()
         {
             if (Player.m_localPlayer == null)
                 return;
