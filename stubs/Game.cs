@@ -48,11 +48,13 @@ public class Inventory
 
     public int GetEmptySlots() => slots - items.Count;
 
-    public bool HaveItem(string name) => items.Any(i => i.m_shared.m_name == name);
+    private IEnumerable<ItemDrop.ItemData> StacksOf(string name) => items.Where(i => i.m_shared.m_name == name);
+
+    public bool HaveItem(string name) => StacksOf(name).Any();
 
     /// <summary>Whether stack units fit onto stacks of the item's name and into empty slots.</summary>
     public bool CanAddItem(ItemDrop.ItemData item, int stack) =>
-        items.Where(i => i.m_shared.m_name == item.m_shared.m_name).Sum(i => item.m_shared.m_maxStackSize - i.m_stack)
+        StacksOf(item.m_shared.m_name).Sum(i => item.m_shared.m_maxStackSize - i.m_stack)
         + GetEmptySlots() * item.m_shared.m_maxStackSize >= stack;
 
     public bool AddItem(ItemDrop.ItemData item)
@@ -60,7 +62,7 @@ public class Inventory
         if (!CanAddItem(item, item.m_stack))
             return false;
         int left = item.m_stack;
-        foreach (ItemDrop.ItemData stack in items.Where(i => i.m_shared.m_name == item.m_shared.m_name).ToList())
+        foreach (ItemDrop.ItemData stack in StacksOf(item.m_shared.m_name).ToList())
         {
             int moved = System.Math.Min(left, item.m_shared.m_maxStackSize - stack.m_stack);
             stack.m_stack += moved;
